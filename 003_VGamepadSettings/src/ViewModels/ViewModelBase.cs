@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace VGamepad.Settings.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}
