@@ -33,10 +33,10 @@ namespace VGamepad.Core.Abstractions {
 		bool Available { get; }
 		void MoveMouse(int dx, int dy);
 		void Scroll(int vertical, int horizontal);
-		void LeftClick(bool pressed);
-		void RightClick(bool pressed);
+		void LeftClick(bool press);
+		void RightClick(bool press);
 		/// <summary>Press/release a key chord such as "ALT+TAB" or "Q".</summary>
-		void KeyChord(string chord, bool pressed);
+		void KeyChord(string chord, bool press);
 		/// <summary>Press/release a named key (e.g. F11, ESC, TAB, PRTSC).</summary>
 		void Key(string keyName, bool pressed);
 	}

@@ -833,6 +833,30 @@ public sealed partial class GamepadServer : IDisposable
         catch { _lastJoyKey = ""; }
     }
 
+    private void HandleForcePress(IVirtualGamepad pad, double radius, bool left, bool moving, decimal distMulti)
+    {
+        var held = left ? _lastForce1 : _lastForce2;
+        if (radius > PressReleased && !moving)
+        {
+            if (held != null)
+                return;
+            held = DateTime.Now;
+        }
+        else
+        {
+            if (held == null)
+                return;
+            held = null;
+        }
+
+        pad.SetButton(left ? "LC" : "RC", held != null);
+        if (left)
+            _lastForce1 = held;
+        else
+            _lastForce2 = held;
+        Submit(pad);
+    }
+
     private void HandleBody(IVirtualGamepad pad, string key)
     {
         string poseOrAction = key.Contains(':') ? key.Split(':')[^1] : key;
