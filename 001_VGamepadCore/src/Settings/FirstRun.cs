@@ -27,7 +27,8 @@ public static class FirstRun
 
         try
         {
-            // Skip launching when a process named exactly VGamepad.Settings is already running; if
+            // Skip launching when a process whose command line names VGamepad.Settings is already
+            // running (Linux keeps only 15 characters of a process name, so -x cannot match); if
             // pgrep fails, launching goes ahead.
             var psi = new System.Diagnostics.ProcessStartInfo
             {
@@ -35,7 +36,7 @@ public static class FirstRun
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
             };
-            psi.ArgumentList.Add("-x");
+            psi.ArgumentList.Add("-f");
             psi.ArgumentList.Add("VGamepad.Settings");
             using var check = System.Diagnostics.Process.Start(psi);
             var output = check?.StandardOutput.ReadToEnd() ?? "";
