@@ -35,8 +35,10 @@ public static class UpdateCheck
     {
         if (string.IsNullOrWhiteSpace(availableVersion))
             return false;
-        // Any readable version that differs from "1.2" counts as newer, so an older advertised
-        // version also reports true.
-        return !string.Equals(availableVersion.Trim(), "1.2", StringComparison.OrdinalIgnoreCase);
+        // Compared as numbers with missing parts read as 0, so only a version above
+        // AppVersion.Number reports true; an unreadable one reports false.
+        static Version? Parse(string v) =>
+            Version.TryParse(string.Join('.', (v.Trim() + ".0.0.0").Split('.').Take(4)), out var n) ? n : null;
+        return Parse(availableVersion) > Parse(AppVersion.Number);
     }
 }

@@ -226,7 +226,7 @@ public partial class MainViewModel : ViewModelBase
         {
             Process.Start(new ProcessStartInfo
             {
-                FileName = "https://github.com/example-maker/VGamepad",
+                FileName = AppVersion.ReleasesUrl,
                 UseShellExecute = true
             });
         }
