@@ -141,7 +141,7 @@ public class ServerTests
         TestEnv.Until(() => !pad.Buttons["X"]);
         Assert.False(pad.Buttons["B"]);
         s.Send("other@pressed:Y");
-        Assert.False(pad.Buttons.ContainsKey("Y"));
+        Assert.False(pad.Buttons["Y"]);
     }
 
     [Fact]
