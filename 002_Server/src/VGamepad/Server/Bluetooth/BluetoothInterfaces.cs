@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Tmds.DBus;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo(Connection.DynamicAssemblyName)]
+
 namespace VGamepad.Server.Bluetooth;
 
 [DBusInterface("org.freedesktop.DBus.ObjectManager")]
