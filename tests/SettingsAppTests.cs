@@ -86,7 +86,9 @@ public class SettingsAppTests
         TestEnv.UseTempConfig();
         var mapping = new BodyMappingWindow();
         mapping.Show();
-        ((BodyMappingViewModel)mapping.DataContext!).SimulatorCommand.Execute(null);
+        var vm = (BodyMappingViewModel)mapping.DataContext!;
+        vm.SimulatorCommand.Execute(null);
+        vm.SimulatorCommand.Execute(null);
         var simulator = Assert.IsType<SimulatorWindow>(Assert.Single(mapping.OwnedWindows));
         var before = Frame(simulator);
 

@@ -11,6 +11,7 @@ public partial class BodyMappingViewModel : ViewModelBase
 {
     private readonly BodyTrackerConfig _config = new(AppSettings.Load().BodyTracker);
     private Window? _owner;
+    private SimulatorWindow? _simulator;
 
     [ObservableProperty]
     private string _statusMessage = "";
@@ -58,7 +59,15 @@ public partial class BodyMappingViewModel : ViewModelBase
     [RelayCommand]
     private void Simulator()
     {
-        var win = new SimulatorWindow();
+        // One window at a time: it holds the simulator's UDP port.
+        if (_simulator != null)
+        {
+            _simulator.Activate();
+            return;
+        }
+
+        var win = _simulator = new SimulatorWindow();
+        win.Closed += (_, _) => _simulator = null;
         if (_owner != null)
         {
             win.Show(_owner);
