@@ -14,7 +14,6 @@ namespace VGamepad.Tests;
 sealed class FakePad(GamepadType type, string name) : IVirtualGamepad
 {
     public readonly Dictionary<string, bool> Buttons = new();
-    public int Submits;
     public GamepadType Type => type;
     public string DeviceName => name;
     public bool Connected { get; private set; }
@@ -34,7 +33,7 @@ sealed class FakePad(GamepadType type, string name) : IVirtualGamepad
     public void SetLeftTrigger(byte value) { }
     public void SetRightTrigger(byte value) { }
     public void CenterSticks() { }
-    public void Submit() => Submits++;
+    public void Submit() { }
     public void Dispose() { }
 }
 
