@@ -21,7 +21,7 @@ public sealed class SimulatorWindow : Window
     {
         Title = "Simulator";
         Width = 360;
-        Height = 480;
+        Height = 540;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Content = _mannequin;
         Closed += (_, _) => _udp.Dispose();
