@@ -7,7 +7,7 @@ namespace VGamepad.LinuxInput;
 /// <summary>libc P/Invoke and the /dev/uinput calls shared by the virtual pads and the mouse/keyboard device.</summary>
 internal static class UInput
 {
-    public const ushort EvSyn = 0, EvKey = 1, EvRel = 2, EvAbs = 3, EvFf = 0x15, EvUinput = 0x101;
+    public const ushort EvKey = 1, EvRel = 2, EvAbs = 3, EvFf = 0x15, EvUinput = 0x101;
     public const ushort UiFfUpload = 1, UiFfErase = 2;
     public const int ORdwr = 2, ONonblock = 0x800, OCloexec = 0x80000;
     public const int EventSize = 24;
