@@ -63,5 +63,11 @@ public class SettingsRulesTests
         var fresh = new BodyTrackerConfig("left_handUp?X");
         fresh.SetPressMapping("left_handUp", "B / Circle");
         Assert.Equal("left_handUp?B&left_handDown?!B", fresh.Blob);
+
+        // Left Hand Left still presses LB, so left_handDown keeps releasing it when Left Hand Up moves off LB.
+        var shared = new BodyTrackerConfig("");
+        shared.SetPressMapping("left_handUp", "LB / Shoulder Left");
+        shared.SetPressMapping("left_handUpUp", "X / Square");
+        Assert.Equal("!X!LB!Menu!LB!NU", BodyTrackerConfig.ResolveAction(shared.Blob, "left_handDown"));
     }
 }

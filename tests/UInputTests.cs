@@ -37,9 +37,9 @@ public class UInputTests
         udp.Send(Encoding.ASCII.GetBytes("shocktest-uinput"), new IPEndPoint(IPAddress.Loopback, 15322));
         var shocks = "";
         TestEnv.Until(() => (shocks += s.Read()).Contains("Shock:largeSmall:0:d1") && shocks.Contains("Shock:largeSmall:0:x1"), 30000);
-        // Both magnitudes change at once, so the server sends the weak one: 0x8000 scaled to 128.
-        Assert.Contains("Shock:largeSmall:128:x1", shocks);
-        Assert.Contains("Shock:largeSmall:128:d1", shocks);
+        // Both magnitudes change at once, so the server sends the strong one: 0xc000 scaled to 192.
+        Assert.Contains("Shock:largeSmall:192:x1", shocks);
+        Assert.Contains("Shock:largeSmall:192:d1", shocks);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
@@ -26,7 +27,7 @@ public sealed partial class GamepadServer : IDisposable
 
     private UdpServer? _dsu;
     private readonly Dictionary<string, (IVirtualGamepad Pad, decimal Multi)> _pads = new();
-    private readonly Dictionary<string, ClientPipe> _devicePipes = new();
+    private readonly ConcurrentDictionary<string, ClientPipe> _devicePipes = new();
     private readonly Dictionary<string, (Joycon Joy, int PadId)> _joycons = new();
     private readonly object _sync = new();
     private int _joyConCounter;
@@ -125,7 +126,7 @@ public sealed partial class GamepadServer : IDisposable
     private void StartTcpListener()
     {
         _serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+        _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         _serverSocket.Bind(new IPEndPoint(IPAddress.Any, _settings.TcpPort));
         _serverSocket.Listen(backlog: 16);
         _serverSocket.BeginAccept(AcceptCallback, null);
@@ -347,10 +348,15 @@ public sealed partial class GamepadServer : IDisposable
         {
             int read;
             try { read = state.Client.EndReceive(ar); }
-            catch { return; }
+            catch { read = 0; }
 
             if (read <= 0)
+            {
+                state.Client.Close();
+                foreach (var kv in _devicePipes.Where(p => p.Value == state.Pipe))
+                    _devicePipes.TryRemove(kv);
                 return;
+            }
 
             string raw = Encoding.ASCII.GetString(state.Buffer, 0, read);
             var key = raw.TrimEnd('\0');
@@ -530,7 +536,7 @@ public sealed partial class GamepadServer : IDisposable
             else if (smallChanged && !largeChanged)
                 msg = $"Shock:small:{small}:{deviceName}";
             else if (smallChanged && largeChanged)
-                msg = $"Shock:largeSmall:{small}:{deviceName}";
+                msg = $"Shock:largeSmall:{large}:{deviceName}";
             else if (led.Length > 0 && !last.Led.AsSpan().SequenceEqual(led))
             {
                 msg = type == GamepadType.Xbox360
@@ -969,7 +975,7 @@ public sealed partial class GamepadServer : IDisposable
         try
         {
             if (string.IsNullOrEmpty(_lastJoyKey) ||
-                _lastJoyKey.EndsWith('0') ||
+                _lastJoyKey.EndsWith(",0") ||
                 !_lastJoyKey.Contains("JoystickControl,") ||
                 _lastJoyPosted == DateTime.MinValue)
                 return;

@@ -202,8 +202,9 @@ public sealed class BodyTrackerConfig
     }
 
     /// <summary>
-    /// Keeps each Down pose releasing the keys its Up poses press. The old "!key" is renamed, the
-    /// new key is added if absent, or a new Down entry is created.
+    /// Keeps each Down pose releasing the keys its Up poses press. The old "!key" is renamed unless
+    /// another pose released by this Down pose still presses it, the new key is added if absent, or
+    /// a new Down entry is created.
     /// </summary>
     private void PatchDown(string downPose, string oldKey, string newKey)
     {
@@ -211,12 +212,15 @@ public sealed class BodyTrackerConfig
         if (m.Success)
         {
             var replacedMapping = m.Value;
-            if (!string.IsNullOrEmpty(oldKey) && oldKey != newKey && replacedMapping.Contains("!" + oldKey))
+            var side = downPose[..^"Down".Length];
+            bool oldKeyStillPressed = _blob.Split('&').Any(t => t.EndsWith("?" + oldKey) &&
+                (t.StartsWith(side) || (side.EndsWith("_hand") && t.StartsWith("both_hand"))));
+            if (!string.IsNullOrEmpty(oldKey) && oldKey != newKey && replacedMapping.Contains("!" + oldKey) && !oldKeyStillPressed)
             {
                 var newMapping = replacedMapping.Replace("!" + oldKey, "!" + newKey);
                 _blob = _blob.Replace(replacedMapping, newMapping);
             }
-            else if (!replacedMapping.Contains(newKey))
+            else if (!replacedMapping.Split('!').Contains(newKey))
             {
                 _blob = _blob.Replace(replacedMapping, replacedMapping + "!" + newKey);
             }
