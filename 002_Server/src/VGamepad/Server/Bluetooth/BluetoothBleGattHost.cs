@@ -42,85 +42,92 @@ namespace VGamepad.Server.Bluetooth
             _getPassword = getPassword;
 
             var conn = new Connection(Address.System);
-            await conn.ConnectAsync().ConfigureAwait(false);
-
-            var adapterPath = await FindAdapterAsync(conn).ConfigureAwait(false);
-            await EnsureAdapterPoweredAsync(conn, adapterPath).ConfigureAwait(false);
-
-            // Unique object paths per host instance.
-            string appId = Guid.NewGuid().ToString("N")[..8];
-            var appPath = new ObjectPath("/garvarix/vgamepad/" + appId);
-            var app = new GattApplication(appPath);
-
-            var service = app.AddService(new GattService1Properties
+            try
             {
-                UUID = ServiceUuid.ToString("D").ToLowerInvariant(),
-                Primary = true
-            });
+                await conn.ConnectAsync().ConfigureAwait(false);
 
-            var session = service.AddCharacteristic(
-                new GattCharacteristic1Properties
+                var adapterPath = await FindAdapterAsync(conn).ConfigureAwait(false);
+                await EnsureAdapterPoweredAsync(conn, adapterPath).ConfigureAwait(false);
+
+                // Unique object paths per host instance.
+                string appId = Guid.NewGuid().ToString("N")[..8];
+                var appPath = new ObjectPath("/garvarix/vgamepad/" + appId);
+                var app = new GattApplication(appPath);
+
+                var service = app.AddService(new GattService1Properties
                 {
-                    UUID = SessionUuid.ToString("D").ToLowerInvariant(),
-                    Flags = new[] { "read", "write", "write-without-response", "notify" }
-                },
-                OnWriteAsync,
-                OnSessionStartNotifyAsync,
-                () => Task.CompletedTask);
+                    UUID = ServiceUuid.ToString("D").ToLowerInvariant(),
+                    Primary = true
+                });
 
-            var input = service.AddCharacteristic(
-                new GattCharacteristic1Properties
+                var session = service.AddCharacteristic(
+                    new GattCharacteristic1Properties
+                    {
+                        UUID = SessionUuid.ToString("D").ToLowerInvariant(),
+                        Flags = new[] { "read", "write", "write-without-response", "notify" }
+                    },
+                    OnWriteAsync,
+                    OnSessionStartNotifyAsync,
+                    () => Task.CompletedTask);
+
+                var input = service.AddCharacteristic(
+                    new GattCharacteristic1Properties
+                    {
+                        UUID = InputUuid.ToString("D").ToLowerInvariant(),
+                        Flags = new[] { "write", "write-without-response" }
+                    },
+                    OnWriteAsync,
+                    onStartNotify: null,
+                    onStopNotify: null);
+
+                var feedback = service.AddCharacteristic(
+                    new GattCharacteristic1Properties
+                    {
+                        UUID = FeedbackUuid.ToString("D").ToLowerInvariant(),
+                        Flags = new[] { "read", "notify" }
+                    },
+                    onWrite: null,
+                    onStartNotify: () => Task.CompletedTask,
+                    onStopNotify: () => Task.CompletedTask);
+
+                await conn.RegisterObjectAsync(app).ConfigureAwait(false);
+                await conn.RegisterObjectAsync(service).ConfigureAwait(false);
+                await conn.RegisterObjectAsync(session).ConfigureAwait(false);
+                await conn.RegisterObjectAsync(input).ConfigureAwait(false);
+                await conn.RegisterObjectAsync(feedback).ConfigureAwait(false);
+
+                Log?.Invoke($"BLE: using adapter {adapterPath}");
+                var gattManager = conn.CreateProxy<IGattManager1>("org.bluez", adapterPath);
+                await gattManager.RegisterApplicationAsync(appPath, new Dictionary<string, object>()).ConfigureAwait(false);
+                Log?.Invoke($"BLE: GATT application registered at {appPath} (service {ServiceUuid})");
+
+                var advPath = new ObjectPath("/garvarix/vgamepad/" + appId + "/advertisement");
+
+                ILEAdvertisingManager1 advManager = conn.CreateProxy<ILEAdvertisingManager1>("org.bluez", adapterPath);
+                await RegisterAdvertisementWithFallbackAsync(conn, advManager, advPath, ServiceUuid.ToString("D").ToLowerInvariant()).ConfigureAwait(false);
+                Log?.Invoke("BLE: advertisement on air (" + await CountActiveInstancesAsync(advManager).ConfigureAwait(false) + " active instance(s))");
+
+
+                lock (_gate)
                 {
-                    UUID = InputUuid.ToString("D").ToLowerInvariant(),
-                    Flags = new[] { "write", "write-without-response" }
-                },
-                OnWriteAsync,
-                onStartNotify: null,
-                onStopNotify: null);
-
-            var feedback = service.AddCharacteristic(
-                new GattCharacteristic1Properties
-                {
-                    UUID = FeedbackUuid.ToString("D").ToLowerInvariant(),
-                    Flags = new[] { "read", "notify" }
-                },
-                onWrite: null,
-                onStartNotify: () => Task.CompletedTask,
-                onStopNotify: () => Task.CompletedTask);
-
-            await conn.RegisterObjectAsync(app).ConfigureAwait(false);
-            await conn.RegisterObjectAsync(service).ConfigureAwait(false);
-            await conn.RegisterObjectAsync(session).ConfigureAwait(false);
-            await conn.RegisterObjectAsync(input).ConfigureAwait(false);
-            await conn.RegisterObjectAsync(feedback).ConfigureAwait(false);
-
-            Log?.Invoke($"BLE: using adapter {adapterPath}");
-            var gattManager = conn.CreateProxy<IGattManager1>("org.bluez", adapterPath);
-            await gattManager.RegisterApplicationAsync(appPath, new Dictionary<string, object>()).ConfigureAwait(false);
-            Log?.Invoke($"BLE: GATT application registered at {appPath} (service {ServiceUuid})");
-
-            var advPath = new ObjectPath("/garvarix/vgamepad/" + appId + "/advertisement");
-
-            ILEAdvertisingManager1 advManager = conn.CreateProxy<ILEAdvertisingManager1>("org.bluez", adapterPath);
-            await RegisterAdvertisementWithFallbackAsync(conn, advManager, advPath, ServiceUuid.ToString("D").ToLowerInvariant()).ConfigureAwait(false);
-            Log?.Invoke("BLE: advertisement on air (" + await CountActiveInstancesAsync(advManager).ConfigureAwait(false) + " active instance(s))");
-
-
-            lock (_gate)
-            {
-                _connection = conn;
-                _adapterPath = adapterPath;
-                _appPath = appPath;
-                _advPath = advPath;
-                _sessionChar = session;
-                _inputChar = input;
-                _feedbackChar = feedback;
-                _pipe = new ClientPipe(SendNotify);
-                _started = true;
+                    _connection = conn;
+                    _adapterPath = adapterPath;
+                    _appPath = appPath;
+                    _advPath = advPath;
+                    _sessionChar = session;
+                    _inputChar = input;
+                    _feedbackChar = feedback;
+                    _pipe = new ClientPipe(SendNotify);
+                    _started = true;
+                    _keepaliveTimer?.Dispose();
+                    _keepaliveTimer = new Timer(SendKeepalive, null, dueTime: 1500, period: 1500);
+                }
             }
-
-            _keepaliveTimer?.Dispose();
-            _keepaliveTimer = new Timer(SendKeepalive, null, dueTime: 1500, period: 1500);
+            catch
+            {
+                conn.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
