@@ -1,8 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VGamepad.Core;
@@ -47,6 +49,35 @@ public class SettingsAppTests
     [InlineData("1.1", false)]
     public void UpdateCheckOffersOnlyANewerVersion(string advertised, bool newer) =>
         Assert.Equal(newer, UpdateCheck.IsNewerThanCurrent(advertised));
+
+    [AvaloniaFact]
+    public void UpdateDialogOpensTheDownloadPageOnlyFromItsButton()
+    {
+        TestEnv.UseTempConfig();
+        var bin = Directory.CreateTempSubdirectory("vgamepad-browser").FullName;
+        var opened = Path.Combine(bin, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var window = new MainWindow();
+        window.Show();
+        var ask = typeof(MainViewModel).GetMethod("AskForUpdateAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        ask.Invoke(window.DataContext, ["9.9"]);
+        Assert.Single(window.OwnedWindows).GetVisualDescendants().OfType<Button>().Single()
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Pump(300);
+        TestEnv.Until(() => File.Exists(opened));
+        Assert.Equal([AppVersion.ReleasesUrl], File.ReadAllLines(opened));
+
+        File.Delete(opened);
+        ask.Invoke(window.DataContext, ["9.9"]);
+        Assert.Single(window.OwnedWindows).Close();
+        Pump(300);
+        Thread.Sleep(1000);
+        Assert.False(File.Exists(opened));
+        window.Close();
+    }
 
     [AvaloniaFact]
     public void BodyMappingApplyReachesTheServerAndResetRestoresTheDefaults()

@@ -219,7 +219,8 @@ public partial class MainViewModel : ViewModelBase
                     }
                 }
             };
-            await dialog.ShowDialog<bool?>(_owner).ConfigureAwait(true);
+            if (await dialog.ShowDialog<bool?>(_owner).ConfigureAwait(true) != true)
+                return;
         }
 
         try
