@@ -20,13 +20,13 @@ public static class UpdateCheck
     {
         using var client = new HttpClient();
         client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent",
-            "Mozilla/5.0 (compatible; VGamepad-Server.Linux/1.2)");
+            $"Mozilla/5.0 (compatible; {AppVersion.ProductLabel}/{AppVersion.Number})");
         client.DefaultRequestHeaders.TryAddWithoutValidation("Accept", "text/html, application/xhtml+xml, */*");
         client.Timeout = TimeSpan.FromSeconds(15);
 
         // Network and HTTP failures, the 15-second timeout and cancellation all surface as
         // exceptions to the caller.
-        var html = await client.GetStringAsync("https://github.com/GarvaRix/VGamepad", cancellationToken).ConfigureAwait(false);
+        var html = await client.GetStringAsync(AppVersion.ReleasesUrl, cancellationToken).ConfigureAwait(false);
         var m = VersionRegex.Match(html);
         return m.Success ? m.Groups[1].Value : null;
     }

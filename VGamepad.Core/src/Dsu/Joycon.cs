@@ -14,7 +14,7 @@ namespace VGamepad.Core.Dsu {
 			new byte[] { (byte)RandomMaker.Next(0x1, 0xFF), (byte)RandomMaker.Next(0x1, 0xFF),
 				(byte)RandomMaker.Next(0x1, 0xFF), (byte)RandomMaker.Next(0x1, 0xFF),
 				(byte)RandomMaker.Next(0x1, 0xFF), (byte)RandomMaker.Next(0x1, 0xFF) });
-		static readonly System.Random RandomMaker = new System.Random();
+		static readonly Random RandomMaker = new Random();
 
 		Vector3 _acc;
 		Vector3 _gyr;

@@ -17,7 +17,7 @@ namespace VGamepad.Core.Dsu {
 		const uint MsgPadData = 0x100002;
 		static readonly TimeSpan ClientTimeout = TimeSpan.FromSeconds(5);
 
-		readonly uint _serverId = (uint)System.Random.Shared.Next();
+		readonly uint _serverId = (uint)Random.Shared.Next();
 		readonly Dictionary<int, Joycon> _pads = new Dictionary<int, Joycon>();
 		readonly Dictionary<EndPoint, Client> _clients = new Dictionary<EndPoint, Client>();
 		Socket? _socket;

@@ -60,9 +60,9 @@ namespace VGamepad.Core.Net
 
 		static readonly string[] VirtualMarkers =
 		{
-	"docker", "veth", "virbr", "vmware", "hyper-v",
-	"wsl", "vpn", "tun", "tap", "vboxnet", "virtualbox host"
-};
+			"docker", "veth", "virbr", "vmware", "hyper-v",
+			"wsl", "vpn", "tun", "tap", "vboxnet", "virtualbox host"
+		};
 
 		static bool IsVirtual(NetworkInterface nic)
 		{

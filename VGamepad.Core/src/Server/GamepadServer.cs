@@ -23,7 +23,7 @@ public sealed partial class GamepadServer : IDisposable
 
     private Socket? _serverSocket;
     private CancellationTokenSource? _cts;
-    private System.Net.Sockets.UdpClient? _localControl;
+    private UdpClient? _localControl;
 
     private UdpServer? _dsu;
     private readonly Dictionary<string, (IVirtualGamepad Pad, decimal Multi)> _pads = new();
@@ -33,13 +33,13 @@ public sealed partial class GamepadServer : IDisposable
     private int _joyConCounter;
 
     private bool _mouseOn;
-    private short _prevKey1;
-    private short _prevKey2;
-    private short _prevKey3;
-    private short _prevKey4;
+    private short _prevLeftX;
+    private short _prevLeftY;
+    private short _prevRightX;
+    private short _prevRightY;
     private short _sensitivity = 3;
-    private DateTime? _lastForce1;
-    private DateTime? _lastForce2;
+    private DateTime? _lastForceLeft;
+    private DateTime? _lastForceRight;
     private string _lastJoyKey = "";
     private string _lastJoy2Key = "";
     private DateTime _lastJoyPosted = DateTime.MinValue;
@@ -156,9 +156,9 @@ public sealed partial class GamepadServer : IDisposable
     {
         try
         {
-            _localControl = new UdpClient(new IPEndPoint(IPAddress.Loopback, 15322));
+            _localControl = new UdpClient(new IPEndPoint(IPAddress.Loopback, LocalControl.Port));
             _localControl.BeginReceive(LocalControlCallback, null);
-            _log?.Invoke($"Local control UDP on 127.0.0.1:{15322}");
+            _log?.Invoke($"Local control UDP on 127.0.0.1:{LocalControl.Port}");
         }
         catch (Exception ex)
         {
@@ -183,11 +183,11 @@ public sealed partial class GamepadServer : IDisposable
                 return;
 
             string cmd = Encoding.ASCII.GetString(data).Trim();
-            if (string.Equals(cmd, "shocktest", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(cmd, LocalControl.ShockTestCommand, StringComparison.OrdinalIgnoreCase))
                 Task.Run(RunShockTestPulse);
-            else if (string.Equals(cmd, "shocktest-uinput", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(cmd, LocalControl.ShockTestUinputCommand, StringComparison.OrdinalIgnoreCase))
                 Task.Run(RunUinputFfTest);
-            else if (string.Equals(cmd, "status", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(cmd, LocalControl.StatusCommand, StringComparison.OrdinalIgnoreCase))
             {
                 byte[] status = Encoding.ASCII.GetBytes(ActiveTransport);
                 try { _localControl.Send(status, status.Length, remote); } catch { }
@@ -279,17 +279,17 @@ public sealed partial class GamepadServer : IDisposable
             if (_serverSocket == null)
                 return;
 
-            var oldClient = _serverSocket.EndAccept(ar);
+            var client = _serverSocket.EndAccept(ar);
             _serverSocket.BeginAccept(AcceptCallback, null); // keep listening for the next reconnect
 
-            oldClient.NoDelay = true;
-            var pipe = new ClientPipe(oldClient);
+            client.NoDelay = true;
+            var pipe = new ClientPipe(client);
             byte[] pwd = Encoding.ASCII.GetBytes(Password);
             pipe.Send(pwd);
 
-            var state = new ClientState(oldClient, pipe);
-            oldClient.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None, ReceiveCallback, state);
-            _log?.Invoke($"Client connected: {oldClient.RemoteEndPoint}");
+            var state = new ClientState(client, pipe);
+            client.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None, ReceiveCallback, state);
+            _log?.Invoke($"Client connected: {client.RemoteEndPoint}");
         }
         catch (ObjectDisposedException) { }
         catch (Exception ex)
@@ -384,10 +384,9 @@ public sealed partial class GamepadServer : IDisposable
                 return GamepadType.DualShock4;
         }
 
-        var label = gamepadKey;
-        if (label.Contains("xbox", StringComparison.OrdinalIgnoreCase))
+        if (gamepadKey.Contains("xbox", StringComparison.OrdinalIgnoreCase))
             return GamepadType.Xbox360;
-        if (label.Contains("ps", StringComparison.OrdinalIgnoreCase))
+        if (gamepadKey.Contains("ps", StringComparison.OrdinalIgnoreCase))
             return GamepadType.DualShock4;
 
         return null;
@@ -722,22 +721,22 @@ public sealed partial class GamepadServer : IDisposable
 
                     if (pad.Type == GamepadType.Xbox360)
                     {
-                        var x = ScaleShort((decimal)xVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
-                        var y = ScaleShort((decimal)yVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
+                        var x = ScaleShort(xVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
+                        var y = ScaleShort(yVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
                         pad.SetLeftStick(x, y);
                     }
                     else
                     {
-                        var sx = ScaleByte((decimal)xVal / distMulti * (multip + (decimal)Math.Cos(angle)));
-                        var sy = ScaleByte((decimal)yVal / -distMulti * (multip + (decimal)Math.Cos(angle)));
+                        var sx = ScaleByte(xVal / distMulti * (multip + (decimal)Math.Cos(angle)));
+                        var sy = ScaleByte(yVal / -distMulti * (multip + (decimal)Math.Cos(angle)));
                         if (sx == null || sy == null)
                             break;
                         pad.SetLeftStickByte(sx.Value, sy.Value);
                     }
                     Submit(pad);
 
-                    _prevKey1 = xVal;
-                    _prevKey2 = yVal;
+                    _prevLeftX = xVal;
+                    _prevLeftY = yVal;
 
                     HandleForcePress(pad, radius, left: true, moving: xVal != 0 && radius == 0, distMulti);
                     HandleMouseMove(xVal, yVal);
@@ -755,22 +754,22 @@ public sealed partial class GamepadServer : IDisposable
 
                     if (pad.Type == GamepadType.Xbox360)
                     {
-                        var x = ScaleShort((decimal)xVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
-                        var y = ScaleShort((decimal)yVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
+                        var x = ScaleShort(xVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
+                        var y = ScaleShort(yVal * distMulti * (multip + AngleBias + (decimal)Math.Sin(angle)));
                         pad.SetRightStick(x, y);
                     }
                     else
                     {
-                        var sx = ScaleByte((decimal)xVal / distMulti * (multip + (decimal)Math.Cos(angle)));
-                        var sy = ScaleByte((decimal)yVal / -distMulti * (multip + (decimal)Math.Cos(angle)));
+                        var sx = ScaleByte(xVal / distMulti * (multip + (decimal)Math.Cos(angle)));
+                        var sy = ScaleByte(yVal / -distMulti * (multip + (decimal)Math.Cos(angle)));
                         if (sx == null || sy == null)
                             break;
                         pad.SetRightStickByte(sx.Value, sy.Value);
                     }
                     Submit(pad);
 
-                    _prevKey3 = xVal;
-                    _prevKey4 = yVal;
+                    _prevRightX = xVal;
+                    _prevRightY = yVal;
 
                     HandleForcePress(pad, radius, left: false, moving: xVal != 0 && radius == 0, distMulti);
                     HandleMouseScroll(xVal, yVal);
@@ -841,7 +840,7 @@ public sealed partial class GamepadServer : IDisposable
 
     private void HandleForcePress(IVirtualGamepad pad, double radius, bool left, bool moving, decimal distMulti)
     {
-        var held = left ? _lastForce1 : _lastForce2;
+        var held = left ? _lastForceLeft : _lastForceRight;
         if (radius > PressReleased && !moving)
         {
             if (held != null)
@@ -857,9 +856,9 @@ public sealed partial class GamepadServer : IDisposable
 
         pad.SetButton(left ? "LC" : "RC", held != null);
         if (left)
-            _lastForce1 = held;
+            _lastForceLeft = held;
         else
-            _lastForce2 = held;
+            _lastForceRight = held;
         Submit(pad);
     }
 
@@ -1086,8 +1085,8 @@ public sealed partial class GamepadServer : IDisposable
 
     private static short ScaleShort(decimal v)
     {
-        if (Math.Abs(v) > 32767)
-            return v < 0 ? (short)-32768 : (short)32767;
+        if (Math.Abs(v) > short.MaxValue)
+            return v < 0 ? short.MinValue : short.MaxValue;
         return (short)v;
     }
 
@@ -1109,7 +1108,7 @@ public sealed partial class GamepadServer : IDisposable
         if (abs > 0 && abs < 256)
             return (byte)temp;
         if (abs > 255)
-            return (byte)255;
-        return (byte)0;
+            return byte.MaxValue;
+        return 0;
     }
 }

@@ -103,8 +103,7 @@ public sealed class AppSettings
         File.WriteAllText(ConfigPath, line);
     }
 
-    public string BodyTracker { get; set; } =
-        "left_handUp?NL&right_handUp?NR&sit?ND&left_handForward?X&right_handForward?Y&right_handDown?!Y!NR!Menu!RB!NU&left_handDown?!X!NL!Menu!LB!NU&left_footUp?B&right_footUp?A&left_footDown?!B!LT!ND&right_footDown?!A!RT!ND&left_footLeft?LT&right_footRight?RT&both_handUp?Menu&left_handUpUp?LB&right_handUpUp?RB&both_handUpUp?NU";
+    public string BodyTracker { get; set; } = BodyTrackerConfig.DefaultBlob;
 
     public string RecKey { get; set; } = "Super+Alt+R";
     public string TalkKey { get; set; } = "Alt+T";

@@ -1,5 +1,3 @@
-using VGamepad.Core.Settings;
-
 namespace VGamepad.Core.Settings;
 
 /// <summary>
