@@ -97,8 +97,8 @@ internal static class Program
                         {
                             try
                             {
-                                System.Threading.Thread.Sleep(1200);
-                                VGamepad.Core.Settings.FirstRun.TryOpenSettingsIfPasswordUnset(settings);
+                                Thread.Sleep(1200);
+                                FirstRun.TryOpenSettingsIfPasswordUnset(settings);
                             }
                             catch { }
                         });
@@ -129,7 +129,7 @@ internal static class Program
                 server.Start();
                 server.ActiveTransport = "wifi";
                 Console.WriteLine("Press Ctrl+C to stop.");
-                var lanIp = VGamepad.Core.Net.LanAddressHelper.GetPrimaryLanIpv4();
+                var lanIp = LanAddressHelper.GetPrimaryLanIpv4();
                 if (lanIp != null)
                     Console.WriteLine($"Phone connect IP: {lanIp}:{settings.TcpPort}");
                 else
