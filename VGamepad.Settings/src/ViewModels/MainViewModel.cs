@@ -57,7 +57,7 @@ public partial class MainViewModel : ViewModelBase
     private string _transportStatus = "";
 
     [ObservableProperty]
-    private string _versionLabel = "VGamepad-Server.Linux V1.2";
+    private string _versionLabel = AppVersion.Display;
 
     public string[] RecKeyOptions { get; } =
         ["Super+Alt+R", "Alt+S", "Alt+R", "Alt+Ctrl+S", "Alt+Ctrl+R", "Ctrl+S", "Ctrl+R"];
@@ -206,7 +206,7 @@ public partial class MainViewModel : ViewModelBase
                         new TextBlock
                         {
                             Text = "Please install the new version to have the latest features.",
-                            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                            TextWrapping = TextWrapping.Wrap,
                             Foreground = new SolidColorBrush(Color.Parse("#F2F4F8"))
                         },
                         new TextBlock
@@ -297,8 +297,8 @@ public partial class MainViewModel : ViewModelBase
         {
             using var udp = new System.Net.Sockets.UdpClient();
             udp.Client.ReceiveTimeout = 800;
-            var query = System.Text.Encoding.ASCII.GetBytes("status");
-            udp.Send(query, query.Length, new IPEndPoint(IPAddress.Loopback, 15322));
+            var query = System.Text.Encoding.ASCII.GetBytes(LocalControl.StatusCommand);
+            udp.Send(query, query.Length, new IPEndPoint(IPAddress.Loopback, LocalControl.Port));
             var remote = new IPEndPoint(IPAddress.Any, 0);
             var answer = System.Text.Encoding.ASCII.GetString(udp.Receive(ref remote)).Trim();
             TransportStatus = string.Equals(answer, "bluetooth", StringComparison.OrdinalIgnoreCase)
@@ -379,11 +379,11 @@ public partial class MainViewModel : ViewModelBase
             enable.ArgumentList.Add("vgamepad.service");
             Process.Start(enable)?.WaitForExit(8000);
 
-            var start = new ProcessStartInfo { FileName = "systemctl", UseShellExecute = false };
-            start.ArgumentList.Add("--user");
-            start.ArgumentList.Add("restart");
-            start.ArgumentList.Add("vgamepad.service");
-            Process.Start(start)?.WaitForExit(8000);
+            var restart = new ProcessStartInfo { FileName = "systemctl", UseShellExecute = false };
+            restart.ArgumentList.Add("--user");
+            restart.ArgumentList.Add("restart");
+            restart.ArgumentList.Add("vgamepad.service");
+            Process.Start(restart)?.WaitForExit(8000);
         }
         catch
         {
